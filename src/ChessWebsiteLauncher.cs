@@ -15,6 +15,7 @@ public static class ChessWebsiteLauncher
     public static int Main()
     {
         Console.OutputEncoding = Encoding.UTF8;
+        Process server = null;
 
         try
         {
@@ -46,7 +47,7 @@ public static class ChessWebsiteLauncher
                 return 0;
             }
 
-            Process server = StartServer(javaPath, projectDir, jarPath, logPath);
+            server = StartServer(javaPath, projectDir, jarPath, logPath);
             bool isReady = false;
 
             // This waits about 60 to 150 seconds in total. Each pass sleeps 1 s, and each probe
@@ -57,6 +58,8 @@ public static class ChessWebsiteLauncher
                 // code and log, instead of looping until the timeout.
                 if (server.HasExited)
                 {
+                    // This waits for the output handlers to write the last lines to the log.
+                    server.WaitForExit();
                     Console.WriteLine("The server stopped before the site opened. Exit code: " + server.ExitCode);
                     PrintLogTail(logPath);
                     Pause();
@@ -91,6 +94,7 @@ public static class ChessWebsiteLauncher
         }
         catch (Exception ex)
         {
+            StopServer(server);
             Console.WriteLine("Launcher error:");
             Console.WriteLine(ex.Message);
             Pause();
@@ -273,7 +277,12 @@ public static class ChessWebsiteLauncher
             return;
         }
 
-        string[] lines = File.ReadAllLines(logPath);
+        string[] lines;
+        lock (LogLock)
+        {
+            lines = File.ReadAllLines(logPath);
+        }
+
         // With 100 log lines, start is 70. With 10 lines, it stays at 0 and every line is shown.
         int start = Math.Max(0, lines.Length - 30);
         Console.WriteLine();
