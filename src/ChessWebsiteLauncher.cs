@@ -124,11 +124,11 @@ public static class ChessWebsiteLauncher
             return targetJar;
         }
 
-        string sharedJar = Path.Combine(baseDir, "app", "Chess-1.0-SNAPSHOT.jar");
-        if (File.Exists(sharedJar))
+        string appJar = Path.Combine(baseDir, "app", "Chess-1.0-SNAPSHOT.jar");
+        if (File.Exists(appJar))
         {
             projectDir = baseDir;
-            return sharedJar;
+            return appJar;
         }
 
         throw new FileNotFoundException("Runnable Chess website jar was not found. Build the project or keep app\\Chess-1.0-SNAPSHOT.jar beside this launcher.");
