@@ -160,12 +160,10 @@ public static class ChessWebsiteLauncher
 
     private static Process StartServer(string java, string projectDir, string jar, string logPath)
     {
-        // The jar path is quoted because baseDir may contain spaces.
-        string arguments = "-jar " + Quote(jar) + " --spring.profiles.active=demo";
-
         ProcessStartInfo info = new ProcessStartInfo();
         info.FileName = java;
-        info.Arguments = arguments;
+        // The jar path is quoted because baseDir may contain spaces.
+        info.Arguments = "-jar " + Quote(jar) + " --spring.profiles.active=demo";
         info.WorkingDirectory = projectDir;
         // Redirecting output requires UseShellExecute to be false.
         info.UseShellExecute = false;
